@@ -98,7 +98,7 @@ public abstract class DlcIndex
 				protected set;
 		}
 
-		protected event NotifyBundleFileUpdated notifyFileUpdated;
+		protected NotifyBundleFileUpdated notifyFileUpdated;
 
 		public bool isReady {
 				get {

@@ -67,7 +67,7 @@ public class DlcWebIndex : DlcIndex
 	{
 		string url = rootUrl + cIndexId;
 		string fileName = cIndexId;
-		indexIdDownloader = new DlcHttpDownloader(url, fileName, downloadDir, fileName, -1L, 0L, singleThreaded: true);
+		indexIdDownloader = new DlcHttpDownloader(url, fileName, downloadDir, fileName, -1L, 0L, returnContent: true);
 		indexIdDownloader.Start();
 		SetState(State.UpdateIndexId);
 	}
@@ -85,7 +85,7 @@ public class DlcWebIndex : DlcIndex
 		}
 		else
 		{
-			indexDownloader = new DlcHttpDownloader(url, text, downloadDir, text, -1L, 0L, singleThreaded: true);
+			indexDownloader = new DlcHttpDownloader(url, text, downloadDir, text, -1L, 0L, returnContent: true);
 			indexDownloader.Start();
 			SetState(State.UpdateIndex);
 		}

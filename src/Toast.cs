@@ -19,7 +19,23 @@ public class Toast : MonoBehaviour {
 		FADE_OUT
 	}
 
+	// The toast is built in code: a parent, under it the Image and the Toast, under that the Text.
 	public static void Show(string msg, bool keep = false) {
+		var parent = new GameObject("Toast");
+		var panel = new GameObject("ToastPanel");
+		panel.transform.parent = parent.transform;
+		panel.AddComponent<Image>();
+		var label = new GameObject("ToastText");
+		label.transform.parent = panel.transform;
+		label.AddComponent<Text>().text = msg;
+
+		// Added last, since its Awake looks up the Image and the Text.
+		var toast = panel.AddComponent<Toast>();
+		toast.minAlpha = 0f;
+		toast.maxAlpha = 1f;
+		toast.fadeSpeed = 4f;
+		toast.showTime = 2f;
+		toast.keep = keep;
 	}
 
 	void Awake() {

@@ -6,6 +6,8 @@ namespace common {
 		/// Debug-menu test entry, grouped under Utils and labeled OrdinalStr.
 		/// </summary>
 		[FloatingDebug.Item("Utils", "OrdinalStr")]
-		static void ToOrdinalString() {}
+		static void ToOrdinalString() {
+			Toast.Show(string.Join(", ", System.Array.ConvertAll(new int[] { 1, 2, 3, 11, 22, 112 }, n => n.ToOrdinalString())));
+		}
 	}
 }

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace common {
+	public static class Device {
+		public static string uuid { get { return SystemInfo.deviceUniqueIdentifier; } }
+	}
+}

@@ -1,0 +1,9 @@
+namespace common {
+	public enum GestureType {
+		TwoFingers
+	}
+
+	public enum SimpleGestureType {
+		None
+	}
+}
