@@ -56,6 +56,8 @@ static class Host
 	public static string Content(string name)
 	{
 		string dir = Path.Combine(dlcRoot, name);
+		if (Directory.Exists(dir))
+			return dir;
 		foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "dlc"), "*", SearchOption.AllDirectories))
 		{
 			string to = Path.Combine(dir, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "dlc"), file));
@@ -65,11 +67,13 @@ static class Host
 		return dir;
 	}
 
-	// Starts the DLC manager on a fresh device against dlc/<name>/ and waits until it is ready.
-	public static DlcMgr StartDlc(string name, string device = null)
+	// Starts the DLC manager on a device (a fresh one by default) against the sample content, or
+	// rootUrl, and waits until it is ready.
+	public static DlcMgr StartDlc(string rootUrl = null, string device = null)
 	{
 		Application.persistentDataPath = device ?? Directory.CreateTempSubdirectory("security-device").FullName;
-		DlcMgr.instance.Initialize(url + "dlc/" + name + "/", "7");
+		Content("sample");
+		DlcMgr.instance.Initialize(rootUrl ?? url + "dlc/sample/", "7");
 		DlcMgr.instance.Restart();
 		Assert.True(Pump(() => DlcMgr.instance.isReady));
 		return DlcMgr.instance;
