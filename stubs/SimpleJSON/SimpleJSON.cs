@@ -9,7 +9,7 @@ using System.Text;
 
 namespace SimpleJSON
 {
-	public class JSONNode
+	public abstract class JSONNode
 	{
 		public virtual JSONNode this[string key] { get { return null; } set { } }
 
@@ -41,9 +41,7 @@ namespace SimpleJSON
 
 		public JSONClass AsObject { get { return this as JSONClass; } }
 
-		public virtual void ToString(ref StringBuilder sb)
-		{
-		}
+		public abstract void ToString(ref StringBuilder sb);
 
 		public override string ToString()
 		{

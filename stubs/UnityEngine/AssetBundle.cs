@@ -101,14 +101,14 @@ namespace UnityEngine
 	public class AssetBundleRequest
 	{
 		Object asset_;
-		int frame = EngineLoop.frameCount;
+		int frame = Time.frameCount;
 
 		internal AssetBundleRequest(Object asset)
 		{
 			asset_ = asset;
 		}
 
-		public bool isDone { get { return EngineLoop.frameCount > frame; } }
+		public bool isDone { get { return Time.frameCount > frame; } }
 
 		public Object asset { get { return isDone ? asset_ : null; } }
 	}
