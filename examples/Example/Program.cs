@@ -51,7 +51,12 @@ class Program
 			Console.WriteLine("mandatory packs: " + op.success + ", " + op.downloadedSize + " bytes");
 
 			Console.WriteLine("download Maps_OnDemand.pack: " + dlc.StartDownload("Maps_OnDemand.pack", out op));
-			Pump(() => op.isDone);
+			long shown = -1;
+			Pump(() => {
+				if (op.downloadedSize != shown)
+					Console.WriteLine("Maps_OnDemand.pack: " + (shown = op.downloadedSize) + " of " + op.size + " bytes");
+				return op.isDone;
+			});
 			Console.WriteLine("Maps_OnDemand.pack: " + op.success + ", progress " + op.progress);
 
 			Console.WriteLine("Load Maps/Forest: " + ((TextAsset)dlc.Load("Maps/Forest")).text);

@@ -36,7 +36,7 @@ public static class BackendServer
 		app.Use(async (context, next) =>
 		{
 			await next();
-			Console.WriteLine("server: " + context.Request.Method + " " + context.Request.Path + context.Request.QueryString + " " + context.Request.Headers.Range + " -> " + context.Response.StatusCode);
+			Console.WriteLine("server: " + context.Request.Method + " " + context.Request.Path + context.Request.QueryString + (context.Request.Headers.Range.Count > 0 ? " " + context.Request.Headers.Range : "") + " -> " + context.Response.StatusCode);
 		});
 
 		app.MapGet("/config", () => Results.Json(new { Fed = new { Auth = url, Tracking = url, Error = url } }, new JsonSerializerOptions()));

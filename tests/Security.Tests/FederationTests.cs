@@ -81,7 +81,7 @@ public class FederationTests
 		Connect();
 		int mark = Host.mark;
 		Fed.instance.Tracking_Critical("broken", Event("value", new JSONData(float.NaN)));
-		Assert.True(Host.Pump(() => Host.Since(mark).Contains("/log  -> 400")));
+		Assert.True(Host.Pump(() => Host.Since(mark).Contains("/log -> 400")));
 		Assert.True(Host.Pump(() => Directory.GetFiles(trackingDir).Length == 0));
 
 		string offline = BackendServer.LoopbackUrl();
