@@ -252,7 +252,7 @@ public class DlcMixedIndex : DlcIndex
 			{
 				foreach (KeyValuePair<string, BundleFile> file2 in bundle.Value.old.files)
 				{
-					string fileName3 = file2.Value.name + "_" + file2.Value.hash;
+					string fileName3 = Path.GetFileName(file2.Value.name + "_" + file2.Value.hash);
 					if (fileName == fileName3 || fileName == fileName3 + ".!dl")
 					{
 						return true;

@@ -116,7 +116,12 @@ public class DlcTests
 		Assert.Equal(DlcDownloader.Error.Downloaded, Host.Download("Base_Mandatory.pack").success);
 
 		SetPack(dir, 2, "Base_Mandatory.pack", 2, "Avatar/Hero", "avatar/hero.txt", Encoding.UTF8.GetBytes("Hero, second edition"));
+		// Nested a level below the packs' folders, so the cleanup reaches it after their files.
+		string stray = Path.Combine(device, "DLC", "old", "stray", "stray[1]_1");
+		Directory.CreateDirectory(Path.GetDirectoryName(stray));
+		File.WriteAllText(stray, "unused");
 		Host.StartDlc(Host.url + "dlc/update/", device);
+		Assert.True(Host.Pump(() => !File.Exists(stray)));
 		Assert.False(dlc.GetBundleInfo("Base_Mandatory.pack").downloaded);
 		Assert.Equal("Hero: a knight of the example content", Text(dlc.Load("Avatar/Hero")));
 
