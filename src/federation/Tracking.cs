@@ -47,6 +47,7 @@ namespace federation {
 		private const string kTrackingDir  = "tracking";
 		private const float  kCheckDuration = 60f;
 		private const int kMaxNormalCount = 50;
+		private const int kMaxUnsentCount = 1000;
 
 		private Auth auth;
 		private float checkTime;
@@ -194,6 +195,13 @@ namespace federation {
 		}
 
 		private void CheckUnsentTrackingLimits(List<Stub> stubs) {
+			if(stubs.Count > kMaxUnsentCount) {
+				// Log ids grow with time, so the oldest events have the lowest ones.
+				var ids = stubs.ConvertAll(stub => stub._log_id);
+				ids.Sort();
+				var oldestKept = ids[ids.Count - kMaxUnsentCount];
+				stubs.RemoveAll(stub => stub._log_id < oldestKept);
+			}
 		}
 
 		/// <summary>

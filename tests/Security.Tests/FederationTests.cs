@@ -60,6 +60,9 @@ public class FederationTests
 		Assert.Contains("\"where\":\"menu\"", Host.Since(mark));
 		Assert.True(Host.Pump(() => Directory.GetFiles(trackingDir).Length == 0));
 
+		// With level_start and gold, two more than the 1000 unsent events kept: the two oldest go.
+		for (int i = 0; i < 1000; i++)
+			Fed.instance.Tracking_Track("bulk", Event("n", new JSONData(i)));
 		Fed.instance.Tracking_Track("level_start", Event("level", new JSONData(3)));
 		EngineLoop.Pause(true);
 		Fed.instance.Tracking_TrackValue("gold", 120);
@@ -73,6 +76,8 @@ public class FederationTests
 		Assert.Single(Regex.Matches(sent, "POST /log"));
 		Assert.Contains("\"_event_id\":\"level_start\"", sent);
 		Assert.Contains("\"value\":\"120\"", sent);
+		Assert.DoesNotContain("\"n\":1}", sent);
+		Assert.Contains("\"n\":2}", sent);
 	}
 
 	[Fact]
