@@ -125,6 +125,8 @@ public class DlcHttpDownloader : DlcDownloader
         }
         catch
         {
+            if (file != null)
+                file.Close();
             file = null;
         }
         // The range start skips the bytes already kept; for example, rangeFrom 0 with 2 MiB
@@ -140,18 +142,18 @@ public class DlcHttpDownloader : DlcDownloader
         }
 
         // CloseAtEnd returns early while preparing is set, so the writer cannot be closed before
-        // this method has decided which file to use.
+        // this method has decided which file to use. A download stopped meanwhile keeps its result.
         lock (this)
         {
             if (file != null)
             {
                 writer = file;
-                if (totalSize > 0 && file.Position == totalSize)
+                if (totalSize > 0 && file.Position == totalSize && state == State.Downloading)
                 {
                     SetState(State.Success);
                 }
             }
-            else
+            else if (state == State.Downloading)
             {
                 SetState(State.DiskError);
             }
@@ -325,10 +327,10 @@ public class DlcHttpDownloader : DlcDownloader
 
         try
         {
-            lock (writer)
+            lock (this)
             {
-                // State is checked again under the lock because EndDownload may have closed the
-                // writer after the read finished.
+                // State is checked again under CloseAtEnd's lock because EndDownload may have closed
+                // the writer after the read finished.
                 if (state != State.Downloading)
                 {
                     return;

@@ -213,6 +213,13 @@ public abstract class DlcIndex
 						op = this.downloaders [name].op;
 						return DlcDownloader.Error.OK;
 				}
+				// A bundle still waiting in the queue hands back the op of its queued downloader.
+				foreach (DlcBundleDownloader queued in this.queuedDownloaders) {
+						if (queued.op.name == name) {
+								op = queued.op;
+								return DlcDownloader.Error.OK;
+						}
+				}
 				// The free-space probe runs only after a download has already failed with
 				// DiskError. 5242880 is 5 * 1024 * 1024, so new downloads are refused below 5 MiB
 				// free.
@@ -256,6 +263,10 @@ public abstract class DlcIndex
 						op = null;
 						// When nothing is missing, OK comes back with a null op, so callers must
 						// handle a null op.
+						return DlcDownloader.Error.OK;
+				}
+				if (this.downloaders.ContainsKey (demand.ToString ())) {
+						op = this.downloaders [demand.ToString ()].op;
 						return DlcDownloader.Error.OK;
 				}
 				if (this.lastDownloadError == DlcDownloader.Error.DiskError && Utils.GetFreeSpace (this.downloadDir) < 5242880L) {
@@ -320,9 +331,8 @@ public abstract class DlcIndex
 										break;
 								}
 								DlcBundleDownloader dlcBundleDownloader = this.queuedDownloaders.Dequeue ();
-								// The same bundle can be queued twice before it starts. A later
-								// entry whose op name is already running is dropped without being
-								// started.
+								// StartDownload queues a bundle once, so an entry whose op name is
+								// already running is not started again.
 								if (!this.downloaders.ContainsKey (dlcBundleDownloader.op.name)) {
 										dlcBundleDownloader.Start ();
 										this.downloaders.Add (dlcBundleDownloader.op.name, dlcBundleDownloader);

@@ -28,7 +28,7 @@ public class DlcMgr : InstanceTemplate<DlcMgr> {
 
 	public event NotifyFilesUpdated notifyFilesUpdated;
 
-	const int kMaxWaitSecondsRestart = 1;
+	const int kMaxWaitSecondsRestart = 16;
 	public const int kMedFreeSpace = 50 * 1024 * 1024;	// 50M
 	public const int kMinFreeSpace = 5 * 1024 * 1024;	// 5M
 
@@ -391,7 +391,9 @@ public class DlcMgr : InstanceTemplate<DlcMgr> {
             yield return new WaitForSeconds(seconds);
         }
 
-        SetState(State.Restart);
+        // A Restart called meanwhile has already started the checks again.
+        if (state == State.Error)
+            SetState(State.Restart);
         if (waitSecondsRestart <= kMaxWaitSecondsRestart)
         {
             waitSecondsRestart *= 2;
@@ -450,12 +452,12 @@ public class DlcMgr : InstanceTemplate<DlcMgr> {
 		while (!dabr.isAssetBundleCreateDone)
 			yield return null;
 
+		bundleLoadingRequests.Remove(bundleKey);
 		if (dabr.assetBundle != null) {
 
 			// A caller sharing the same create request may already have cached the bundle.
 			if (!loadedBundles.ContainsKey(bundleKey))
 				loadedBundles.Add(bundleKey, dabr.assetBundle);
-			bundleLoadingRequests.Remove(bundleKey);
 
 			string pathToLoad = null;
 			var names = dabr.assetBundle.GetAllAssetNames();
@@ -624,9 +626,8 @@ public class DlcMgr : InstanceTemplate<DlcMgr> {
 				pathToLoad = null;
 			}
 
-			// True means the bundle is loaded. pathToLoad is still null when no asset name
-			// matches.
-			return true;
+			// The bundle stays loaded even when no asset name matches.
+			return pathToLoad != null;
 		}
 
 		return false;
@@ -661,10 +662,12 @@ public class DlcMgr : InstanceTemplate<DlcMgr> {
 	IEnumerator UnloadRestAssets()
 	{
 		// wait all asset bundle loading done and unload them
-		foreach (var kv in bundleLoadingRequests) {
+		// (over a copy, since a finished load removes its entry)
+		foreach (var kv in new Dictionary<string, DlcAssetBundleRequest>(bundleLoadingRequests)) {
 			while (!kv.Value.isAssetBundleCreateDone)
 				yield return null;
-			kv.Value.assetBundle.Unload(true);
+			if (kv.Value.assetBundle != null)
+				kv.Value.assetBundle.Unload(true);
 		}
 	}
 

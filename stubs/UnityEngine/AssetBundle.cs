@@ -90,14 +90,16 @@ namespace UnityEngine
 		}
 	}
 
+	// A bundle's creation and an asset load complete on the next frame, so each can be seen in flight.
 	public class AssetBundleCreateRequest
 	{
+		int frame = Time.frameCount;
+
 		public AssetBundle assetBundle { get; internal set; }
 
-		public bool isDone { get { return true; } }
+		public bool isDone { get { return Time.frameCount > frame; } }
 	}
 
-	// An asset load completes on the next frame, so a load can be seen in flight.
 	public class AssetBundleRequest
 	{
 		Object asset_;

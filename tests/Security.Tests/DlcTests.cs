@@ -105,6 +105,16 @@ public class DlcTests
 		Assert.Equal(DlcDownloader.Error.NotExist, dlc.StartDownload("Maps_OnDemand.pack", out op));
 		Assert.Equal(DlcDownloader.Error.NotExist, dlc.StartDownloadMandatory(out op));
 		Assert.Empty(dlc.GetAllPacks(DlcIndex.Demand.Mandatory));
+
+		// A server that answers before the retries run out is found by a scheduled restart.
+		string later = BackendServer.LoopbackUrl();
+		dlc.Initialize(later + "dlc/sample/", "7");
+		dlc.Restart();
+		EngineLoop.Frame(frame);
+		Assert.True(Host.Pump(() => dlc.lastDownloadError == DlcDownloader.Error.NetError));
+		using (BackendServer.Start(later, Host.dlcRoot))
+			Assert.True(Host.Pump(() => dlc.isReady));
+		Assert.True(dlc.matchServerVer);
 	}
 
 	[Fact]
@@ -155,7 +165,10 @@ public class DlcTests
 		var updates = new List<string>();
 		DlcMgr.NotifyFilesUpdated notify = (bundle, files) => updates.Add(bundle + ":" + string.Join(",", files));
 		dlc.notifyFilesUpdated += notify;
-		var op = Host.Download("Maps_OnDemand.pack");
+		DlcDownloader.AsyncOperation op, again;
+		Assert.Equal(DlcDownloader.Error.OK, dlc.StartDownload("Maps_OnDemand.pack", out op));
+		Assert.Equal(DlcDownloader.Error.OK, dlc.StartDownload("Maps_OnDemand.pack", out again));
+		Assert.True(Host.Pump(() => op.isDone && again.isDone));
 		dlc.notifyFilesUpdated -= notify;
 
 		Assert.Equal(DlcDownloader.Error.Downloaded, op.success);
@@ -193,8 +206,13 @@ public class DlcTests
 	[Fact]
 	public void DownloadsTheMandatoryPacks()
 	{
-		var dlc = StartWithMandatory();
-		DlcDownloader.AsyncOperation op;
+		var dlc = Host.StartDlc();
+		DlcDownloader.AsyncOperation op, again;
+		Assert.Equal(DlcDownloader.Error.OK, dlc.StartDownloadMandatory(out op));
+		Assert.Equal(DlcDownloader.Error.OK, dlc.StartDownloadMandatory(out again));
+		Assert.Same(op, again);
+		Assert.True(Host.Pump(() => op.isDone));
+		Assert.Equal(DlcDownloader.Error.Downloaded, op.success);
 		Assert.True(dlc.GetBundleInfo("Base_Mandatory.pack").downloaded);
 		Assert.True(dlc.GetBundleInfo("Bin_Mandatory.pack").downloaded);
 		Assert.False(dlc.GetBundleInfo("Maps_OnDemand.pack").downloaded);
@@ -239,6 +257,7 @@ public class DlcTests
 			.Where(b => b.name.StartsWith(Application.persistentDataPath)).Select(b => Path.GetFileName(b.name)).ToArray();
 		dlc.Load("UI/Title");
 		var request = dlc.LoadAsync("Avatar/Hero");
+		EngineLoop.Frame(frame);
 		Assert.Equal(2, loaded().Length);
 
 		dlc.UnloadAssets(false);
@@ -248,6 +267,13 @@ public class DlcTests
 
 		dlc.UnloadAssets(true);
 		Assert.Empty(loaded());
+
+		// A bundle that fails to load is still being created when all is unloaded; a new load follows.
+		File.WriteAllText(dlc.GetBundleFileInfo("UI/Title").fullPath, "not a bundle");
+		dlc.LoadAsync("UI/Title");
+		dlc.UnloadAssets(true);
+		request = dlc.LoadAsync("Avatar/Hero");
+		Assert.True(Host.Pump(() => request.isDone));
 	}
 
 	[Fact]
