@@ -46,7 +46,8 @@ public class Auth {
 		if(action != null) {
 			pendingActions.Add(action);
 			CommonApplication.ExecuteUnbreakableIf(()=>{
-				return authorizedOnce;
+				// Waits out a sign-in in flight, which has emptied the cookie container.
+				return authorized;
 			}, ()=>{
 				bool hasNewScope = false;
 				foreach(var scope in pendingScopes) {
@@ -95,6 +96,9 @@ public class Auth {
 					complete();
 				}
 			}
+			// A failed sign-in ends too; the pending actions wait for the next one.
+			else
+				authoring = false;
 		});
 	}
 

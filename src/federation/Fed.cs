@@ -42,7 +42,12 @@ namespace federation
 		/// Tracking_s the track value.
 		/// </summary>
 		public void Tracking_TrackValue<T> (string id, T value) {
-			tracking.TrackValue(id, value);
+			// Inside a generic method the call binds to Tracking's generic overload, so numbers are
+			// handed to the typed ones here.
+			if (value is int i) tracking.TrackValue(id, i);
+			else if (value is float f) tracking.TrackValue(id, f);
+			else if (value is long l) tracking.TrackValue(id, l);
+			else tracking.TrackValue(id, value);
 		}
 
 		/// <summary>

@@ -114,7 +114,7 @@ namespace federation {
 
 		public void TrackValue<T>(string id, T value) {
 			var hash = new JSONClass();
-			hash["value"] = value.ToString();
+			hash["value"] = Convert.ToString(value);
 			Track(id, hash);
 		}
 
@@ -206,7 +206,8 @@ namespace federation {
 
 		/// <summary>
 		/// Merges every saved pack into one new pack. Old files are deleted only once the new pack
-		/// is saved; any read error abandons the merge and leaves them in place.
+		/// is saved, a pack that does not parse among them; an error opening a file abandons the
+		/// merge and leaves them in place.
 		/// </summary>
 		private string[] CombineAllPackedStubs() {
 			string[] pack  = null;
@@ -217,27 +218,31 @@ namespace federation {
 					FileStream fs     = null;
 					foreach(var file in files) {
 						fs = new FileStream(file, FileMode.Open);
-						var jsonArray = JSONNode.LoadFromStream(fs) as JSONArray;
-						foreach(JSONClass item in jsonArray) {
-							var event_id = (string)item[kEventId];
-							var date     = item[kDate].AsInt;
-							var log_id   = item[kLogId].AsUlong;
-							var json     = new JSONClass();
-							foreach(var kv in item)
-								if(kv.Key != kEventId && kv.Key != kDate && kv.Key != kLogId)
-									json[kv.Key] = kv.Value;
-							// The initializer keeps the saved date and log id; the constructor
-							// would stamp new ones.
-							stubs.Add(
-                                new Stub
-                                {
-                                    _event_id = event_id,
-                                    _log_id   = log_id,
-                                    _date     = date,
-                                    content   = json,
-                                }
-							);
+						// A pack that does not read as an array of events is deleted with the others.
+						try {
+							var jsonArray = JSONNode.LoadFromStream(fs) as JSONArray;
+							foreach(JSONClass item in jsonArray) {
+								var event_id = (string)item[kEventId];
+								var date     = item[kDate].AsInt;
+								var log_id   = item[kLogId].AsUlong;
+								var json     = new JSONClass();
+								foreach(var kv in item)
+									if(kv.Key != kEventId && kv.Key != kDate && kv.Key != kLogId)
+										json[kv.Key] = kv.Value;
+								// The initializer keeps the saved date and log id; the constructor
+								// would stamp new ones.
+								stubs.Add(
+                                    new Stub
+                                    {
+                                        _event_id = event_id,
+                                        _log_id   = log_id,
+                                        _date     = date,
+                                        content   = json,
+                                    }
+								);
+							}
 						}
+						catch {}
 
 						fs.Close();
 					}
@@ -295,8 +300,10 @@ namespace federation {
 		private void OnAppPause(bool pauseStatus) {
 			if(pauseStatus) {
 				// On pause, events are only saved; resume merges and sends everything on disk.
-				PackAndSaveStubs(criticals);
-				PackAndSaveStubs(normals);
+				lock(criticals)
+					PackAndSaveStubs(criticals);
+				lock(normals)
+					PackAndSaveStubs(normals);
 			}
 			else {
 				var pack = CombineAllPackedStubs();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -48,6 +49,20 @@ public class FederationTests
 		Assert.Equal(new Uri(Host.url), Eve.instance.GetUrl("Auth"));
 		Assert.Contains("signed in Anonymous user " + Device.uuid + " of test:1.0:Android:GooglePlay for TrackingWrite", Host.Since(0));
 		Assert.Equal("token", auth.cookieContainer.GetAllCookies().Single().Name);
+
+		// A renewal that fails ends; actions wait for the token of the next one, and so does an
+		// action asked for while that one is in flight.
+		var tokens = new List<int>();
+		string offline = BackendServer.LoopbackUrl();
+		using (BackendServer.Start(offline, Host.dlcRoot))
+			UseEve(offline);
+		auth.PerformAuthorizedAction(() => tokens.Add(auth.cookieContainer.Count), true);
+		Assert.True(Host.Pump(() => auth.authorized));
+		UseEve(Host.url);
+		auth.PerformAuthorizedAction(() => tokens.Add(auth.cookieContainer.Count), true);
+		auth.PerformAuthorizedAction(() => tokens.Add(auth.cookieContainer.Count));
+		Assert.True(Host.Pump(() => tokens.Count == 3));
+		Assert.Equal(new[] { 1, 1, 1 }, tokens);
 	}
 
 	[Fact]
@@ -67,7 +82,8 @@ public class FederationTests
 		EngineLoop.Pause(true);
 		Fed.instance.Tracking_TrackValue("gold", 120);
 		EngineLoop.Pause(true);
-		Assert.Equal(2, Directory.GetFiles(trackingDir).Length);
+		File.WriteAllText(Path.Combine(trackingDir, "t_0"), "[{\"_event_id\":");
+		Assert.Equal(3, Directory.GetFiles(trackingDir).Length);
 		mark = Host.mark;
 		EngineLoop.Pause(false);
 		Assert.Single(Directory.GetFiles(trackingDir));
@@ -75,7 +91,7 @@ public class FederationTests
 		string sent = Host.Since(mark);
 		Assert.Single(Regex.Matches(sent, "POST /log"));
 		Assert.Contains("\"_event_id\":\"level_start\"", sent);
-		Assert.Contains("\"value\":\"120\"", sent);
+		Assert.Contains("\"value\":120", sent);
 		Assert.DoesNotContain("\"n\":1}", sent);
 		Assert.Contains("\"n\":2}", sent);
 	}
