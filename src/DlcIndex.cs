@@ -98,7 +98,7 @@ public abstract class DlcIndex
 				protected set;
 		}
 
-		protected NotifyBundleFileUpdated notifyFileUpdated;
+		protected event NotifyBundleFileUpdated notifyFileUpdated;
 
 		public bool isReady {
 				get {
@@ -156,8 +156,8 @@ public abstract class DlcIndex
 						name = name.ToLower ();
 						foreach (Bundle bundle in index.bundles.Values) {
 								foreach (BundleFile file in bundle.files.Values) {
-										foreach (string arg in file.names) {
-												if (arg == name) {
+										foreach (string fileName in file.names) {
+												if (fileName == name) {
 														return file;
 												}
 										}
@@ -173,8 +173,8 @@ public abstract class DlcIndex
 						name = name.ToLower ();
 						foreach (Bundle bundle in index.bundles.Values) {
 								foreach (BundleFile file in bundle.files.Values) {
-										foreach (string arg in file.names) {
-												if (arg == name && file.downloaded) {
+										foreach (string fileName in file.names) {
+												if (fileName == name && file.downloaded) {
 														return file;
 												}
 										}
@@ -182,12 +182,12 @@ public abstract class DlcIndex
 						}
 						// Falls back to a downloaded file from the previous bundle version when
 						// the current one is not on disk yet.
-						foreach (Bundle bundle2 in index.bundles.Values) {
-								if (bundle2.old != null) {
-										foreach (BundleFile file2 in bundle2.old.files.Values) {
-												foreach (string arg2 in file2.names) {
-														if (arg2 == name && file2.downloaded) {
-																return file2;
+						foreach (Bundle bundle in index.bundles.Values) {
+								if (bundle.old != null) {
+										foreach (BundleFile file in bundle.old.files.Values) {
+												foreach (string fileName in file.names) {
+														if (fileName == name && file.downloaded) {
+																return file;
 														}
 												}
 										}
@@ -200,8 +200,7 @@ public abstract class DlcIndex
 		public DlcDownloader.Error StartDownload (string name, out DlcDownloader.AsyncOperation op)
 		{
 				Bundle bundle;
-				bool flag = this.index.bundles.TryGetValue (name, out bundle);
-				if (!flag) {
+				if (!this.index.bundles.TryGetValue (name, out bundle)) {
 						op = null;
 						return DlcDownloader.Error.NotExist;
 				}
@@ -221,9 +220,8 @@ public abstract class DlcIndex
 						}
 				}
 				// The free-space probe runs only after a download has already failed with
-				// DiskError. 5242880 is 5 * 1024 * 1024, so new downloads are refused below 5 MiB
-				// free.
-				if (this.lastDownloadError == DlcDownloader.Error.DiskError && Utils.GetFreeSpace (this.downloadDir) < 5242880L) {
+				// DiskError; new downloads are then refused below kMinFreeSpace free.
+				if (this.lastDownloadError == DlcDownloader.Error.DiskError && Utils.GetFreeSpace (this.downloadDir) < DlcMgr.kMinFreeSpace) {
 						op = null;
 						return DlcDownloader.Error.DiskError;
 				}
@@ -269,7 +267,7 @@ public abstract class DlcIndex
 						op = this.downloaders [demand.ToString ()].op;
 						return DlcDownloader.Error.OK;
 				}
-				if (this.lastDownloadError == DlcDownloader.Error.DiskError && Utils.GetFreeSpace (this.downloadDir) < 5242880L) {
+				if (this.lastDownloadError == DlcDownloader.Error.DiskError && Utils.GetFreeSpace (this.downloadDir) < DlcMgr.kMinFreeSpace) {
 						op = null;
 						return DlcDownloader.Error.DiskError;
 				}
@@ -429,28 +427,27 @@ public abstract class DlcIndex
 		protected void SetIndex (string content)
 		{
 				try {
-						JSONNode jsonn = JSON.Parse (content);
+						JSONNode node = JSON.Parse (content);
 						// The root is keyed by gameVersion. A missing entry means this build has
 						// no content to update.
-						jsonn = jsonn [gameVersion];
-						if (jsonn == null) {
+						node = node [gameVersion];
+						if (node == null) {
 								SetState (State.NoUpdate);
 						} else {
-								int num = jsonn ["bundle_version"].AsInt;
+								int version = node ["bundle_version"].AsInt;
 								// An unchanged bundle version stops here without building an
 								// index, so isReady stays false unless an index was set earlier.
-								if (num == existBundleVersion) {
+								if (version == existBundleVersion) {
 										SetState (State.NoUpdate);
 								} else {
-										jsonn = jsonn ["bundles"] [BuildEnv.platform];
+										node = node ["bundles"] [BuildEnv.platform];
 										Index index = new Index ();
-										index.version = num;
+										index.version = version;
 										index.bundles = new Dictionary<string, Bundle> ();
-										foreach (object obj in jsonn.Childs) {
-												JSONNode jsonn2 = (JSONNode)obj;
+										foreach (JSONNode bundleNode in node.Childs) {
 												Bundle bundle = new Bundle ();
-												bundle.name = jsonn2 ["name"].Value;
-												if (!(bundle.name == "Bin_Mandatory.pack")) {
+												bundle.name = bundleNode ["name"].Value;
+												if (bundle.name != "Bin_Mandatory.pack") {
 														// Versioned binary packs named "Bin[...]" are kept
 														// only when they match serverVer. The kept one is
 														// renamed to Bin_Mandatory.pack, so matchServerVer
@@ -466,32 +463,30 @@ public abstract class DlcIndex
 														// A 512 MB device keeps Pawns_low_OnDemand.pack and
 														// drops Pawns_OnDemand.pack, while a 1024 MB device
 														// does the reverse.
-														if (!(bundle.name == "Pawns_low_OnDemand.pack") || SystemInfo.systemMemorySize <= 600) {
-																if (!(bundle.name == "Pawns_OnDemand.pack") || SystemInfo.systemMemorySize > 600) {
-																		bundle.version = jsonn2 ["version"].AsInt;
-																		bundle.url = jsonn2 ["url"].Value;
-																		bundle.size = (long)jsonn2 ["size"].AsInt;
-																		bundle.demand = (Demand)jsonn2 ["demand"].AsInt;
+														if (bundle.name != "Pawns_low_OnDemand.pack" || SystemInfo.systemMemorySize <= 600) {
+																if (bundle.name != "Pawns_OnDemand.pack" || SystemInfo.systemMemorySize > 600) {
+																		bundle.version = bundleNode ["version"].AsInt;
+																		bundle.url = bundleNode ["url"].Value;
+																		bundle.size = bundleNode ["size"].AsInt;
+																		bundle.demand = (Demand)bundleNode ["demand"].AsInt;
 																		bundle.downloadedSize = 0L;
-																		JSONNode jsonn3 = jsonn2 ["files"];
-																		foreach (object obj2 in jsonn3.Childs) {
-																				JSONNode jsonn4 = (JSONNode)obj2;
+																		foreach (JSONNode fileNode in bundleNode ["files"].Childs) {
 																				BundleFile bundleFile = new BundleFile ();
-																				JSONArray jsonarray = jsonn4 ["names"] as JSONArray;
-																				bundleFile.names = new string[jsonarray.Count];
-																				for (int i = 0; i < jsonarray.Count; i++) {
+																				JSONArray names = fileNode ["names"] as JSONArray;
+																				bundleFile.names = new string[names.Count];
+																				for (int i = 0; i < names.Count; i++) {
 																						// Names are stored in lower case, and lookups
 																						// lower-case their argument to match.
-																						bundleFile.names [i] = jsonarray [i].Value.ToLower ();
+																						bundleFile.names [i] = names [i].Value.ToLower ();
 																				}
-																				bundleFile.hash = jsonn4 ["hash"].Value;
-																				bundleFile.size = (long)jsonn4 ["size"].AsInt;
-																				bundleFile.offset = (long)jsonn4 ["offset"].AsInt;
-																				JSONArray jsonarray2 = jsonn4 ["hashes"] as JSONArray;
-																				if (jsonarray2 != null) {
-																						bundleFile.hashes = new string[jsonarray2.Count];
+																				bundleFile.hash = fileNode ["hash"].Value;
+																				bundleFile.size = fileNode ["size"].AsInt;
+																				bundleFile.offset = fileNode ["offset"].AsInt;
+																				JSONArray hashes = fileNode ["hashes"] as JSONArray;
+																				if (hashes != null) {
+																						bundleFile.hashes = new string[hashes.Count];
 																						for (int j = 0; j < bundleFile.hashes.Length; j++) {
-																								bundleFile.hashes [j] = jsonarray2 [j].Value;
+																								bundleFile.hashes [j] = hashes [j].Value;
 																						}
 																				}
 																				// A file counts as present only under the name
@@ -499,9 +494,9 @@ public abstract class DlcIndex
 																				// again. Present sizes add up to downloadedSize. For
 																				// example, files of 300 and 200 in a 500-byte bundle
 																				// mark it downloaded.
-																				string text = this.downloadDir + "/" + bundleFile.name + "_" + bundleFile.hash;
-																				if (File.Exists (text)) {
-																						bundleFile.fullPath = text;
+																				string path = this.downloadDir + "/" + bundleFile.name + "_" + bundleFile.hash;
+																				if (File.Exists (path)) {
+																						bundleFile.fullPath = path;
 																						bundleFile.downloaded = true;
 																						bundle.downloadedSize += bundleFile.size;
 																				} else {
@@ -520,17 +515,17 @@ public abstract class DlcIndex
 										this.index = index;
 										this.SetState (State.UpdateBundle);
 										string[] files = Directory.GetFiles (this.downloadDir);
-										foreach (string text2 in files) {
-												string fileName = Path.GetFileName (text2);
+										foreach (string file in files) {
+												string fileName = Path.GetFileName (file);
 												// The match is unanchored. It removes every stored
 												// index, including partial ".!dl" ones, except the
 												// exact current cIndex file name.
 												Regex regex = new Regex (this.cIndexPrefix + "\\d+(\\.!dl)?");
 												Match match = regex.Match (fileName);
 												if (match.Success) {
-														if (!(fileName == this.cIndex)) {
+														if (fileName != this.cIndex) {
 																try {
-																		File.Delete (text2);
+																		File.Delete (file);
 																} catch {
 																}
 														}
@@ -554,9 +549,9 @@ public abstract class DlcIndex
 								}
 						}
 						if (bundle.old != null) {
-								foreach (KeyValuePair<string, BundleFile> kvp2 in bundle.old.files) {
-										if (kvp2.Value.downloaded) {
-												this.notifyFileUpdated (kvp2.Value, null);
+								foreach (KeyValuePair<string, BundleFile> kvp in bundle.old.files) {
+										if (kvp.Value.downloaded) {
+												this.notifyFileUpdated (kvp.Value, null);
 										}
 								}
 						}

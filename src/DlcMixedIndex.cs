@@ -15,9 +15,9 @@ public class DlcMixedIndex : DlcIndex
 	public DlcMixedIndex(string rootUrl, string downloadDir, string gameVersion, string serverVer, NotifyBundleFileUpdated notifyFileUpdated)
 		: base(rootUrl, downloadDir, gameVersion, serverVer, notifyFileUpdated, 0, 0)
 	{
-		// Combine keeps the caller's callback and appends FileUpdated, so both run on each file
+		// The caller's callback is kept and FileUpdated appended, so both run on each file
 		// update.
-		this.notifyFileUpdated = (NotifyBundleFileUpdated)Delegate.Combine(this.notifyFileUpdated, new NotifyBundleFileUpdated(FileUpdated));
+		this.notifyFileUpdated += FileUpdated;
 	}
 
 	protected override string cIndexPrefix
@@ -63,31 +63,30 @@ public class DlcMixedIndex : DlcIndex
 
 	public void MixIndex(DlcIndex dlcIndex)
 	{
-		int num = dlcIndex.indexId;
-		Index index = dlcIndex.index;
+		Index newIndex = dlcIndex.index;
 		// With nothing saved locally, the fetched index is taken over whole.
 		if (state == State.NoUpdate)
 		{
-			indexId = num;
-			this.index = index;
+			indexId = dlcIndex.indexId;
+			this.index = newIndex;
 			SaveIndex();
 			SetState(State.UpdateBundle);
 			return;
 		}
 		Dictionary<string, Bundle> bundles = this.index.bundles;
-		foreach (KeyValuePair<string, Bundle> bundle in index.bundles)
+		foreach (KeyValuePair<string, Bundle> bundle in newIndex.bundles)
 		{
 			if (bundles.ContainsKey(bundle.Key))
 			{
-				Bundle bundle2 = bundles[bundle.Key];
-				if (bundle.Value.version != bundle2.version)
+				Bundle oldBundle = bundles[bundle.Key];
+				if (bundle.Value.version != oldBundle.version)
 				{
 					// A downloaded previous version is kept in old, so it stays usable and its
 					// files survive cleanup. A previous version that was never downloaded is
 					// simply replaced.
-					if (bundle2.downloaded)
+					if (oldBundle.downloaded)
 					{
-						bundle.Value.old = bundle2;
+						bundle.Value.old = oldBundle;
 						bundles[bundle.Key] = bundle.Value;
 					}
 					else
@@ -103,8 +102,8 @@ public class DlcMixedIndex : DlcIndex
 		}
 		// Bundles missing from the fetched index stay in the local one. Only the version and id
 		// come from the fetched index.
-		this.index.version = index.version;
-		indexId = num;
+		this.index.version = newIndex.version;
+		indexId = dlcIndex.indexId;
 		SaveIndex();
 	}
 
@@ -121,9 +120,9 @@ public class DlcMixedIndex : DlcIndex
 
 	private void SaveIndex()
 	{
-		JSONClass jSONClass = new JSONClass();
-		JSONClass jSONClass2 = new JSONClass();
-		JSONArray jSONArray = new JSONArray();
+		JSONClass root = new JSONClass();
+		JSONClass versionNode = new JSONClass();
+		JSONArray bundleArray = new JSONArray();
 		foreach (KeyValuePair<string, Bundle> bundle in index.bundles)
 		{
 			Bundle value = bundle.Value;
@@ -133,67 +132,65 @@ public class DlcMixedIndex : DlcIndex
 			{
 				value = value.old;
 			}
-			JSONClass jSONClass3 = new JSONClass();
-			jSONClass3.Add("name", new JSONData(value.name));
-			jSONClass3.Add("version", new JSONData(value.version));
-			jSONClass3.Add("url", new JSONData(value.url));
-			jSONClass3.Add("size", new JSONData((int)value.size));
-			jSONClass3.Add("demand", new JSONData((int)value.demand));
-			JSONArray jSONArray2 = new JSONArray();
-			foreach (KeyValuePair<string, BundleFile> file2 in value.files)
+			JSONClass bundleNode = new JSONClass();
+			bundleNode.Add("name", new JSONData(value.name));
+			bundleNode.Add("version", new JSONData(value.version));
+			bundleNode.Add("url", new JSONData(value.url));
+			bundleNode.Add("size", new JSONData((int)value.size));
+			bundleNode.Add("demand", new JSONData((int)value.demand));
+			JSONArray fileArray = new JSONArray();
+			foreach (KeyValuePair<string, BundleFile> file in value.files)
 			{
-				JSONClass jSONClass4 = new JSONClass();
-				JSONArray jSONArray3 = new JSONArray();
-				foreach (string name in file2.Value.names)
+				JSONClass fileNode = new JSONClass();
+				JSONArray nameArray = new JSONArray();
+				foreach (string name in file.Value.names)
 				{
-					jSONArray3.Add(new JSONData(name));
+					nameArray.Add(new JSONData(name));
 				}
-				jSONClass4.Add("names", jSONArray3);
-				jSONClass4.Add("hash", new JSONData(file2.Value.hash));
-				if (file2.Value.hashes != null)
+				fileNode.Add("names", nameArray);
+				fileNode.Add("hash", new JSONData(file.Value.hash));
+				if (file.Value.hashes != null)
 				{
-					JSONArray jSONArray4 = new JSONArray();
-					string[] hashes = file2.Value.hashes;
-					foreach (string aNode in hashes)
+					JSONArray hashArray = new JSONArray();
+					foreach (string hash in file.Value.hashes)
 					{
-						jSONArray4.Add(aNode);
+						hashArray.Add(hash);
 					}
-					jSONClass4.Add("hashes", jSONArray4);
+					fileNode.Add("hashes", hashArray);
 				}
-				jSONClass4.Add("size", new JSONData((int)file2.Value.size));
-				jSONClass4.Add("offset", new JSONData((int)file2.Value.offset));
-				jSONArray2.Add(jSONClass4);
+				fileNode.Add("size", new JSONData((int)file.Value.size));
+				fileNode.Add("offset", new JSONData((int)file.Value.offset));
+				fileArray.Add(fileNode);
 			}
-			jSONClass3.Add("files", jSONArray2);
-			jSONArray.Add(jSONClass3);
+			bundleNode.Add("files", fileArray);
+			bundleArray.Add(bundleNode);
 		}
-		jSONClass2.Add("bundle_version", new JSONData(index.version));
-		JSONClass jSONClass5 = new JSONClass();
-		jSONClass5.Add(BuildEnv.platform, jSONArray);
-		jSONClass2.Add("bundles", jSONClass5);
-		jSONClass[gameVersion] = jSONClass2;
+		versionNode.Add("bundle_version", new JSONData(index.version));
+		JSONClass platformNode = new JSONClass();
+		platformNode.Add(BuildEnv.platform, bundleArray);
+		versionNode.Add("bundles", platformNode);
+		root[gameVersion] = versionNode;
 		try
 		{
 			StringBuilder sb = new StringBuilder();
-			jSONClass.ToString(ref sb);
-			string text = sb.ToString();
-			string text2 = downloadDir + "/" + cIndex;
+			root.ToString(ref sb);
+			string path = downloadDir + "/" + cIndex;
 			// Each file is written to ".!dl" first and then moved over the target, so an
 			// interrupted write leaves the previous file in place. The index is written before its
 			// id.
-			File.WriteAllText(text2 + ".!dl", text);
-			if (File.Exists(text2))
+			File.WriteAllText(path + ".!dl", sb.ToString());
+			if (File.Exists(path))
 			{
-				File.Delete(text2);
+				File.Delete(path);
 			}
-			File.Move(text2 + ".!dl", text2);
-			text2 = downloadDir + "/" + cIndexId;
-			File.WriteAllText(text2 + ".!dl", string.Empty + indexId);
-			if (File.Exists(text2))
+			File.Move(path + ".!dl", path);
+			path = downloadDir + "/" + cIndexId;
+			File.WriteAllText(path + ".!dl", string.Empty + indexId);
+			if (File.Exists(path))
 			{
-				File.Delete(text2);
+				File.Delete(path);
 			}
-			File.Move(text2 + ".!dl", text2);
+			File.Move(path + ".!dl", path);
 		}
 		catch
 		{
@@ -214,18 +211,18 @@ public class DlcMixedIndex : DlcIndex
 	private void CleanUnusedFiles_()
 	{
 		string[] files = Directory.GetFiles(downloadDir, "*", SearchOption.AllDirectories);
-		foreach (string text in files)
+		foreach (string path in files)
 		{
-			string fileName = Path.GetFileName(text);
+			string fileName = Path.GetFileName(path);
 			// Index files are always kept, as are files of current or old bundle versions,
 			// including partial ".!dl" downloads.
-			if (fileName.StartsWith("dlc_index_") || IsFileInIndex(text))
+			if (fileName.StartsWith("dlc_index_") || IsFileInIndex(path))
 			{
 				continue;
 			}
 			try
 			{
-				File.Delete(text);
+				File.Delete(path);
 			}
 			catch
 			{
@@ -242,18 +239,18 @@ public class DlcMixedIndex : DlcIndex
 		{
 			foreach (KeyValuePair<string, BundleFile> file in bundle.Value.files)
 			{
-				string fileName2 = Path.GetFileName(file.Value.name + "_" + file.Value.hash);
-				if (fileName == fileName2 || fileName == fileName2 + ".!dl")
+				string bundleFileName = Path.GetFileName(file.Value.name + "_" + file.Value.hash);
+				if (fileName == bundleFileName || fileName == bundleFileName + ".!dl")
 				{
 					return true;
 				}
 			}
 			if (bundle.Value.old != null)
 			{
-				foreach (KeyValuePair<string, BundleFile> file2 in bundle.Value.old.files)
+				foreach (KeyValuePair<string, BundleFile> file in bundle.Value.old.files)
 				{
-					string fileName3 = Path.GetFileName(file2.Value.name + "_" + file2.Value.hash);
-					if (fileName == fileName3 || fileName == fileName3 + ".!dl")
+					string bundleFileName = Path.GetFileName(file.Value.name + "_" + file.Value.hash);
+					if (fileName == bundleFileName || fileName == bundleFileName + ".!dl")
 					{
 						return true;
 					}

@@ -49,8 +49,8 @@ public class DlcWebIndex : DlcIndex
 			{
 				if (indexDownloader.op.success == DlcDownloader.Error.Downloaded)
 				{
-					byte[] content2 = indexDownloader.op.content;
-					string indexContent = Encoding.UTF8.GetString(content2);
+					byte[] content = indexDownloader.op.content;
+					string indexContent = Encoding.UTF8.GetString(content);
 					SetIndex(indexContent);
 				}
 				else
@@ -75,17 +75,17 @@ public class DlcWebIndex : DlcIndex
 	protected override void CheckIndex()
 	{
 		string url = rootUrl + cIndex;
-		string text = cIndex;
-		string text2 = downloadDir + "/" + text;
+		string fileName = cIndex;
+		string path = downloadDir + "/" + fileName;
 		// An index file already in downloadDir is used instead of downloading it.
-		if (File.Exists(text2))
+		if (File.Exists(path))
 		{
-			string indexContent = File.ReadAllText(text2);
+			string indexContent = File.ReadAllText(path);
 			SetIndex(indexContent);
 		}
 		else
 		{
-			indexDownloader = new DlcHttpDownloader(url, text, downloadDir, text, -1L, 0L, returnContent: true);
+			indexDownloader = new DlcHttpDownloader(url, fileName, downloadDir, fileName, -1L, 0L, returnContent: true);
 			indexDownloader.Start();
 			SetState(State.UpdateIndex);
 		}
