@@ -49,7 +49,7 @@ public abstract class DlcDownloader
 
 		public float progress
 		{
-			get { return (float)downloadedSize / (float)size; }
+			get { return (float)downloadedSize / size; }
 		}
 
 		public byte[] content { get { return downloader.content; } }

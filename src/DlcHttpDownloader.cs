@@ -84,11 +84,11 @@ public class DlcHttpDownloader : DlcDownloader
                 else
                 {
                     file = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-                    byte[] b = new byte[1024 * 1024];
+                    byte[] b = new byte[DlcConfig.kChunkSize];
 
                     // Chunk count is totalSize divided by 1 MiB, rounded up; for example, 2.5 MiB
                     // gives 3 chunks, and chunk i is checked against hashes[i].
-                    uint chunkCount = (uint)(totalSize / (1024 * 1024) + (totalSize % (1024 * 1024) == 0 ? 0 : 1));
+                    uint chunkCount = (uint)(totalSize / DlcConfig.kChunkSize + (totalSize % DlcConfig.kChunkSize == 0 ? 0 : 1));
                     for (uint i = 0; i < chunkCount; i++)
                     {
                         int n = file.Read(b, 0, b.Length);
