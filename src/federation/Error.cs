@@ -30,11 +30,11 @@ internal class Error : InstanceTemplate<Error> {
 		   loggingBody["client_error"] = errorMessage;
 
 		if(parameters!=null) {
-			var _p = new JSONClass();
+			var maskedParameters = new JSONClass();
 			foreach(var param in parameters) {
-				_p[param.Key] = param.Key == "user_pass" ? "***" : param.Value.ToString();
+				maskedParameters[param.Key] = param.Key == "user_pass" ? "***" : param.Value.ToString();
 			}
-			loggingBody["parameters"] = _p.ToString();
+			loggingBody["parameters"] = maskedParameters.ToString();
 		}
 
 		var url = Config.MakeUri(srv, func);
@@ -52,7 +52,7 @@ internal class Error : InstanceTemplate<Error> {
 			if(errorlog_code!=HttpStatusCode.OK && loggingUrl!=Config.failbackErrorUrl) {
 				loggingBody["failbackLogging"] = new JSONData(true);
 				loggingParameters["body"] = loggingBody.ToString();
-				WebRequest.Post(Config.failbackErrorUrl, loggingFunc, loggingParameters, (status_1, errorlog_code_1, __1, __2, __3) => {
+				WebRequest.Post(Config.failbackErrorUrl, loggingFunc, loggingParameters, (_, _, _, _, _) => {
 				}, loggingContext);
 			}
 		}, loggingContext);

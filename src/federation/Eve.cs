@@ -44,7 +44,7 @@ namespace federation
 					gettingSrvUrls = false;
 					// On any non-200 reply the cached urls, server time and expiry stay as they
 					// were.
-					if ((int)code != 200) 
+					if (code != HttpStatusCode.OK) 
 					{
 						return;
 					}
@@ -88,8 +88,7 @@ namespace federation
 				Init();
 			}
 			Uri url = null;
-			if (!srvs.TryGetValue(module, out url)) {
-			}
+			srvs.TryGetValue(module, out url);
 			
 			return url;
 		}

@@ -18,8 +18,6 @@ namespace federation {
 	/// app.
 	/// </summary>
 	public class Federation : InstanceTemplate<Federation> {
-		private static System.Net.Security.RemoteCertificateValidationCallback ph;
-
 		public bool isInitialized => Eve.instance.isInitialized;
 
 		public ClientId clientId;

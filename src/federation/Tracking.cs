@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using SimpleJSON;
 using UnityEngine;
 using common;
@@ -127,7 +128,7 @@ namespace federation {
 			WebRequest.PostWithAuth(
 				srv, func_log, auth, new Dictionary<string, Object> {{"logs", pack[1]}},
 				(status, code, payload, cookies, headers) => {
-					if((int)code == 200) {
+					if(code == HttpStatusCode.OK) {
 						DeleteSavedPack(pack);
 					} else if(WebRequest.IsClientSideError(code)) {
 						//Drop pack
