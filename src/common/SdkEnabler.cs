@@ -106,7 +106,6 @@ public class SdkEnabler : ScriptableConfig<SdkEnabler> {
 	/// </summary>
 	public Dictionary<string, string> allVariableMacros {
 		get {
-			Dictionary<string, object> dict = allVariables;
 			Dictionary<string, string> ret = new Dictionary<string, string>();
 
 			foreach (KeyValuePair<string, object> kvp in allVariables) {

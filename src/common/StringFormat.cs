@@ -71,27 +71,6 @@ public static class StringFormat {
             return string.Format(ci, "{0:C}", amount);
         }
 
-        if(debug_currency) {
-            debug_currency = false; //only once per session
-            var cultures = CultureInfo.GetCultures(CultureTypes.AllCultures).Where(c => !c.IsNeutralCulture);
-            foreach (CultureInfo c in cultures)
-            {
-            }
-            var q = cultures.Select(c =>
-            {
-                try
-                {
-                    return new MyCulture(c, new RegionInfo(c.TwoLetterISOLanguageName).ISOCurrencySymbol);
-                }
-                catch
-                {
-                }
-                return null;
-            }).Where(x => x != null);
-            foreach (MyCulture c in q)
-            {
-            }
-        }
         // Unknown codes fall back to the code, then the amount with two decimals in the current
         // culture, e.g. "XYZ 12.50".
         return string.Format("{0} {1:0.00}", currencyCode, amount);
@@ -198,7 +177,6 @@ public static class StringFormat {
         }).Where(x => x != null).
             GroupBy(x => x.symbol).
             ToDictionary(g => g.Key, g => g.First().c, StringComparer.OrdinalIgnoreCase);
-    private static bool debug_currency = true;
         
 }
 
